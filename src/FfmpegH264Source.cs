@@ -1,0 +1,83 @@
+using System.Diagnostics;
+using System.IO;
+
+namespace RemoteLaptop.Core;
+
+/// <summary>
+/// One ffmpeg process per encoded size; each Start replaces the running process.
+/// </summary>
+public sealed class FfmpegH264Source : IH264Source, IDisposable
+{
+    private readonly string _ffmpeg;
+    private readonly Func<int, int, int, string> _inputArgs;
+    private readonly AnnexBSplitter _split = new();
+    private readonly Queue<AccessUnit> _ready = new();
+    private readonly byte[] _buf = new byte[256 << 10];
+    private Process? _p;
+
+    public event Action<string>? Log;
+
+    public FfmpegH264Source(string ffmpegPath, Func<int, int, int, string> inputArgs)
+    {
+        _ffmpeg = ffmpegPath;
+        _inputArgs = inputArgs;
+    }
+
+    public static string EncodeArgs(int w, int h, int fps)
+    {
+        return
+            $"-vf \"scale={w}:{h}:force_original_aspect_ratio=decrease,pad={w}:{h}:(ow-iw)/2:(oh-ih)/2,format=yuv420p\" " +
+            $"-c:v libx264 -preset ultrafast -tune zerolatency -profile:v baseline -bf 0 -g {fps} -keyint_min {fps} " +
+            $"-x264-params repeat-headers=1:sliced-threads=0:slices=1 -b:v 8M -maxrate 10M -bufsize 1M -f h264 -";
+    }
+
+    public void Start(int w, int h, int fps)
+    {
+        Stop();
+        var psi = new ProcessStartInfo(_ffmpeg,
+            "-hide_banner -loglevel error -nostdin " + _inputArgs(w, h, fps) + " " + EncodeArgs(w, h, fps))
+        { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
+        _p = Process.Start(psi) ?? throw new IOException("ffmpeg did not start");
+        _p.ErrorDataReceived += (_, e) =>
+        {
+            if (string.IsNullOrWhiteSpace(e.Data))
+                return;
+            Log?.Invoke("ffmpeg: " + e.Data);
+        };
+        _p.BeginErrorReadLine();
+    }
+
+    public async Task<AccessUnit?> NextAsync(CancellationToken ct)
+    {
+        while (_ready.Count == 0)
+        {
+            if (_p is null) return null;
+            int n = await _p.StandardOutput.BaseStream.ReadAsync(_buf, ct).ConfigureAwait(false);
+            if (n <= 0)
+            {
+                foreach (var last in _split.Push(ReadOnlySpan<byte>.Empty, true))
+                    _ready.Enqueue(last);
+                if (_ready.Count != 0) break;
+                return null;
+            }
+            foreach (var au in _split.Push(_buf.AsSpan(0, n), false))
+                _ready.Enqueue(au);
+        }
+        return _ready.Dequeue();
+    }
+
+    public void RequestKeyframe() { /* the next keyframe from the pipeline arrives on its own */ }
+
+    private void Stop()
+    {
+        if (_p is null) return;
+        try { if (!_p.HasExited) _p.Kill(true); } catch { }
+        _p.Dispose();
+        _p = null;
+    }
+
+    public void Dispose()
+    {
+        Stop();
+    }
+}

@@ -1,0 +1,5 @@
+namespace RemoteLaptop.Core;
+
+public interface IInputSink {
+    void Apply(InputAction action);
+}

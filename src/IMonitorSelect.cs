@@ -1,0 +1,10 @@
+namespace RemoteLaptop.Core;
+
+public interface IMonitorSelect
+{
+    int MonitorCount { get; }
+
+    int Current { get; }
+
+    void Select(int index);
+}

@@ -1,0 +1,5 @@
+namespace RemoteLaptop.Core;
+
+public interface IPointerOverlay {
+    bool DrawPointer { get; set; }
+}

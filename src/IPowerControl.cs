@@ -1,0 +1,5 @@
+namespace RemoteLaptop.Core;
+
+public interface IPowerControl {
+    string Do(int action);
+}

@@ -1,0 +1,6 @@
+namespace RemoteLaptop.Core;
+
+public interface IProcessSource {
+    ProcSnapshot Snapshot();
+    string EndTask(int pid, string name);
+}

@@ -1,0 +1,3 @@
+namespace RemoteLaptop.Core;
+
+public enum ScreenDuoLink { Auto, Usb, Wifi }
