@@ -1,3 +1,4 @@
+using Concentus;
 using Concentus.Enums;
 using Concentus.Structs;
 
@@ -17,7 +18,7 @@ public sealed class AudioEncoder
         _srcRate = sourceRate;
         _srcChannels = sourceChannels;
 
-        if (format.Codec == AudioCodecs.Opus)
+        if (format.Codec == Protocol.CodecOpus)
         {
             _opus = OpusCodecFactory.CreateEncoder(format.SampleRate, format.Channels,
                 OpusApplication.OPUS_APPLICATION_AUDIO);
@@ -32,10 +33,10 @@ public sealed class AudioEncoder
     /// 48 kHz stereo above 32 kbit/s and 24 kHz mono below.</summary>
     public static AudioFormat Choose(int phoneCodecs, int kbps)
     {
-        if ((phoneCodecs & AudioCodecs.Opus) != 0)
-            return new AudioFormat(AudioCodecs.Opus, 48000, kbps <= 32 ? 1 : 2, 48000 / 1000 * FrameMs);
-        if (kbps > 32) return new AudioFormat(AudioCodecs.Pcm16, 48000, 2, 48000 / 1000 * FrameMs);
-        return new AudioFormat(AudioCodecs.Pcm16, 24000, 1, 24000 / 1000 * FrameMs);
+        if ((phoneCodecs & Protocol.CodecsOpus) != 0)
+            return new AudioFormat(Protocol.CodecOpus, 48000, kbps <= 32 ? 1 : 2, 48000 / 1000 * FrameMs);
+        if (kbps > 32) return new AudioFormat(Protocol.CodecPcm16, 48000, 2, 48000 / 1000 * FrameMs);
+        return new AudioFormat(Protocol.CodecPcm16, 24000, 1, 24000 / 1000 * FrameMs);
     }
 
     public void SetBitrate(int kbps)

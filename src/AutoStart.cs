@@ -1,14 +1,5 @@
 namespace RemoteLaptop.Core;
 
-/// <summary>Run-key storage, so the decisions below can drive the registry for real and still be
-/// tested in memory.</summary>
-public interface IRunKeyStore
-{
-    string? Get(string name);
-    void Set(string name, string value);
-    void Delete(string name);
-}
-
 /// <summary>Decides what goes into the Windows Run key and how a launch from it starts up.</summary>
 public static class AutoStartLogic
 {
