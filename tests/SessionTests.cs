@@ -124,3 +124,121 @@ public class SessionTests
         Assert.Equal("copied on the PC", (await phone.Next(Protocol.TClipboard)).S);
     }
 }
+
+/// <summary>The task manager, Remote Android and discovery, each from the phone's side.</summary>
+public class PhoneJobTests
+{
+    static List<(int Pid, bool Protected, string Name)> ParseProcessList(byte[] raw)
+    {
+        var list = new List<(int, bool, string)>();
+        var n = BinaryPrimitives.ReadUInt16BigEndian(raw.AsSpan(1));
+        for (int i = 0, o = 3; i < n; i++)
+        {
+            var len = raw[o + 15];
+            list.Add((BinaryPrimitives.ReadInt32BigEndian(raw.AsSpan(o)), (raw[o + 4] & 1) != 0, Encoding.UTF8.GetString(raw, o + 16, len)));
+            o += 16 + len;
+        }
+        return list;
+    }
+
+    [Fact]
+    public async Task Task_manager_lists_processes_and_ends_only_what_it_may()
+    {
+        using var pc = new TestServer((vault, desktop, input) => new RemoteLaptopServer(vault, desktop, input) { Port = 0, Processes = new ProcessSource() });
+        using var phone = new Phone();
+        await phone.PairAndConnect(pc.Port, pc.Server.OpenPairing());
+        await phone.Send(Messages.HelloInfo("Pixel"));
+        using var child = Process.Start("sleep", "60");
+
+        await phone.Send(Messages.ProcessSub(true));
+        var list = ParseProcessList(await phone.NextRaw(Protocol.TProcessList));
+        var self = list.Single(p => p.Pid == Environment.ProcessId);
+        Assert.True(self.Protected);
+        Assert.Contains(list, p => p.Pid == child.Id && p.Name == "sleep" && !p.Protected);
+
+        await phone.Send(Messages.EndTask(self.Pid, self.Name));
+        var refused = await phone.Next(Protocol.TResult);
+        Assert.Equal((Protocol.ResultEndTask, 0), (refused.A, refused.B));
+        Assert.Contains("RemoteLaptop itself", refused.S);
+
+        await phone.Send(Messages.EndTask(child.Id, "bash"));
+        Assert.Equal(0, (await phone.Next(Protocol.TResult)).B);
+        Assert.False(child.HasExited);
+
+        await phone.Send(Messages.EndTask(child.Id, "sleep"));
+        var ended = await phone.Next(Protocol.TResult);
+        Assert.Equal((1, "ok"), (ended.B, ended.S));
+        Assert.True(child.WaitForExit(5000));
+    }
+
+    [Fact]
+    public async Task Remote_Android_shows_the_phone_and_sends_input_back()
+    {
+        using var pc = new TestServer();
+        var frames = new List<AndroidFrame>();
+        var changed = new SemaphoreSlim(0);
+        var closed = new TaskCompletionSource<string>();
+        AndroidSession? session = null;
+        pc.Server.AndroidSessionOpened += s =>
+        {
+            session = s;
+            s.Frame += f => { lock (frames) frames.Add(f); };
+            s.Changed += () => changed.Release();
+            s.Closed += why => closed.TrySetResult(why);
+        };
+        using var phone = new Phone();
+        await phone.PairAndConnect(pc.Port, pc.Server.OpenPairing());
+
+        await phone.Send(AndroidProtocol.HelloMsg(AndroidProtocol.CapTouchA11y, 1080, 2400, 420, 0));
+        Assert.Equal((true, AndroidProtocol.ReasonOk), AndroidProtocol.ParseAccept(await phone.NextRaw(AndroidProtocol.TAccept)));
+        Assert.Equal("TestPC", (await phone.Next(Protocol.THelloInfo)).S);
+
+        await phone.Send(Messages.Frame(7, 1080, 2400, new byte[] { 0xFF, 0xD8, 1, 2 }));
+        Assert.Equal(7, (await phone.Next(Protocol.TFrameAck)).A);
+        Assert.Equal((7, 1080, 4), (frames[0].Seq, frames[0].Width, frames[0].Jpeg.Length));
+
+        await phone.Send(Messages.ScreenInfo(2400, 1080));
+        await phone.Send(AndroidProtocol.Status(AndroidProtocol.StatusInputReady));
+        await phone.Send(Messages.HelloInfo("Pixel 8"));
+        for (var i = 0; i < 3; i++) Assert.True(await changed.WaitAsync(5000));
+        Assert.Equal((2400, 1080, true, "Pixel 8"), (session!.ScreenWidth, session.ScreenHeight, session.InputReady, session.PhoneName));
+
+        session.Touch(AndroidProtocol.TouchDown, 0.5f, 0.25f);
+        session.Nav(AndroidProtocol.NavHome);
+        session.Scroll(0.5f, 0.5f, 0, -3);
+        session.Key(0x0D, true);
+        session.Text("hi");
+        var touch = AndroidProtocol.ParseTouch(await phone.NextRaw(AndroidProtocol.TTouch));
+        Assert.Equal((AndroidProtocol.TouchDown, 0.25f), (touch.Action, MathF.Round(touch.Y, 3)));
+        Assert.Equal(AndroidProtocol.NavHome, AndroidProtocol.ParseNav(await phone.NextRaw(AndroidProtocol.TNav)));
+        Assert.Equal(-3, AndroidProtocol.ParseScroll(await phone.NextRaw(AndroidProtocol.TScroll)).Dy);
+        Assert.Equal(0x0D, (await phone.Next(Protocol.TKey)).A);
+        Assert.Equal("hi", (await phone.Next(Protocol.TText)).S);
+
+        phone.Close();
+        Assert.Equal("phone disconnected", await closed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task Discovery_answers_a_paired_phone_only()
+    {
+        using var pc = new TestServer();
+        using var phone = new Phone();
+        await phone.PairAndConnect(pc.Port, pc.Server.OpenPairing());
+        using var stranger = new Phone();
+        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var to = new IPEndPoint(IPAddress.Loopback, pc.Port);
+
+        async Task<byte[]?> Ask(Phone who)
+        {
+            var key = ReachKeys.Derive(who.Key, pc.Server.PublicKey, "disc");
+            var nonce = Crypto.Random(8);
+            await udp.SendAsync(DiscoveryResponder.BuildQuery(key, who.Pub, nonce), to);
+            try { var r = await udp.ReceiveAsync(Phone.Soon(2)); return DiscoveryResponder.ParseReply(r.Buffer, nonce, key) == pc.Port ? r.Buffer : null; }
+            catch (OperationCanceledException) { return null; }
+        }
+
+        Assert.Null(await Ask(stranger));
+        Assert.NotNull(await Ask(phone));
+    }
+}
