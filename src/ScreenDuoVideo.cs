@@ -48,7 +48,7 @@ public sealed class AnnexBSplitter
         _buf.AddRange(data.ToArray());
         var arr = _buf.ToArray();
         var nals = new List<(int Start, int Length, int Nal)>(Nals(arr));
-        int keep = flush || nals.Count == 0 ? arr.Length : nals[nals.Count - 1].Start;
+        int keep = flush ? arr.Length : nals.Count == 0 ? 0 : nals[nals.Count - 1].Start;
         if (!flush && nals.Count > 0) nals.RemoveAt(nals.Count - 1);
         foreach (var (s, len, nal) in nals)
         {
