@@ -5,6 +5,9 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using RemoteLaptop.Core;
 
+// One test at a time: the sessions stream sound and pictures in real time on a two-core machine.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>The phone's side, played with the core's own client calls.</summary>
 sealed class Phone : IDisposable
 {

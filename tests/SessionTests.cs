@@ -98,6 +98,7 @@ public class SessionTests
         using var phone = new Phone();
         await phone.PairAndConnect(pc.Port, pc.Server.OpenPairing());
         await phone.Send(Messages.HelloInfo("Pixel"));
+        await phone.Send(Messages.Settings(1, 50, 640));
         Assert.Equal(3 | 4, (await phone.Next(Protocol.TComputerInfo)).C);
 
         await phone.Send(Messages.AudioCtrl(true, Protocol.CodecsPcm16));
@@ -110,7 +111,7 @@ public class SessionTests
         var opus = await phone.Next(Protocol.TAudioFormat);
         Assert.Equal((Protocol.CodecOpus, 48000, 2, 960), (opus.A, opus.B, opus.C, opus.D));
         Assert.InRange((await phone.Next(Protocol.TAudio)).Data!.Length, 1, 1500);
-        await phone.Send(Messages.Settings(10, 50, 640, false, 24));
+        await phone.Send(Messages.Settings(1, 50, 640, false, 24));
         Assert.Equal(1, (await phone.Next(Protocol.TAudioFormat)).C); // a low bitrate is mono
 
         await phone.Send(Messages.Power(Protocol.PowerLock));
