@@ -20,8 +20,8 @@ public sealed class StandInDesktop : IScreenSource, IInputSink, IMonitorSelect, 
         Console.WriteLine($"monitor {Current + 1} of {MonitorCount}");
     }
 
-    /// <summary>The picture source for Screen Duo's encoder: the same pattern at the asked size and rate.</summary>
-    public string InputArgs(int w, int h, int fps) => $"-f lavfi -i testsrc2=size={w}x{h}:rate={fps}";
+    /// <summary>The picture source for Screen Duo's encoder: the same pattern at the asked size and rate, read in real time as a screen is.</summary>
+    public string InputArgs(int w, int h, int fps) => $"-re -f lavfi -i testsrc2=size={w}x{h}:rate={fps}";
 
     public CapturedFrame Capture(int maxWidth, int quality)
     {

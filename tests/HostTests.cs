@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using RemoteLaptop.Core;
 
@@ -67,6 +68,10 @@ public class HostTests : IDisposable
         do video = (await ScreenDuoWire.ReadAsync(s, Phone.Soon(30)))!; while (video.Type != ScreenDuoWire.TVideo);
         Assert.Equal(ScreenDuoWire.VideoFlagKey, video.Payload[0] & ScreenDuoWire.VideoFlagKey);
         Assert.Contains(AnnexBSplitter.Nals(video.Payload[9..]), n => n.Nal == 5);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        for (var frames = 0; frames < 30;)
+            if ((await ScreenDuoWire.ReadAsync(s, Phone.Soon()))!.Type == ScreenDuoWire.TVideo) frames++;
+        Assert.InRange(clock.ElapsedMilliseconds, 800, 5000); // the announced 30 frames a second
 
         var pointer = new byte[11];
         BinaryPrimitives.WriteSingleBigEndian(pointer.AsSpan(2), 0.5f);
@@ -105,5 +110,142 @@ public class HostTests : IDisposable
         }
         Assert.Equal(1, web.Requests); // an immediate restart does not check again
         Assert.DoesNotContain("RemoteLaptop", File.ReadAllText(Path.Combine(_home, "RemoteLaptop", "runkey.json")));
+    }
+}
+
+/// <summary>The commands typed at the started program's console, as its user types them.</summary>
+public class CommandTests : IDisposable
+{
+    readonly string _home = Directory.CreateTempSubdirectory("rl-home-").FullName;
+    public void Dispose() { try { Directory.Delete(_home, true); } catch { } }
+
+    internal static async Task<Phone> Pair(Started pc)
+    {
+        pc.Type("pair");
+        var phone = new Phone();
+        await phone.PairAndConnect(Protocol.DefaultPort, pc.WaitFor("pairing code: ").Split(": ")[1]);
+        pc.WaitFor("phone stored: Test phone");
+        return phone;
+    }
+
+    [Fact]
+    public async Task Phones_pairing_and_switches_are_typed_commands()
+    {
+        using var pc = Started.Program(_home, "--pin 1234 --minimized");
+        pc.WaitFor("listening on port");
+        using var phone = await Pair(pc);
+        await phone.Send(Messages.HelloInfo("Pixel"));
+        pc.Type("phones");
+        var id = pc.WaitFor("Test phone").Split(' ')[0];
+        pc.Type($"rename {id} Kitchen phone");
+        pc.Type("phones");
+        Assert.StartsWith($"{id} Kitchen phone ", pc.WaitFor("Kitchen phone "));
+
+        pc.Type("set tasks maybe");
+        pc.WaitFor("commands: pair");
+        pc.Type("set tasks off");
+        pc.Type("set power off");
+        pc.WaitFor("power: off");
+        await phone.Send(Messages.EndTask(1, "init"));
+        Assert.Equal("Task Manager is off on this PC", (await phone.Next(Protocol.TResult)).S);
+        await phone.Send(Messages.Power(Protocol.PowerSleep));
+        Assert.Equal("power buttons are off on this PC", (await phone.Next(Protocol.TResult)).S);
+
+        pc.Type("disconnect");
+        await Assert.ThrowsAsync<EndOfStreamException>(() => phone.NextRaw(Protocol.TBye));
+        pc.Type($"remove {id}");
+        pc.WaitFor($"removed {id}");
+        var refused = await Assert.ThrowsAsync<Protocol.HandshakeException>(() => phone.Connect(Protocol.DefaultPort, Protocol.ModeConnect, null, phone.Keys.PeerStaticPub));
+        Assert.Equal(Protocol.StatusUnknownPhone, refused.Status);
+    }
+
+    [Fact]
+    public async Task Android_commands_reach_the_phone_that_shares_its_screen()
+    {
+        using var pc = Started.Program(_home, "--pin 1234 --minimized");
+        pc.Type("android nav home");
+        pc.WaitFor("no phone is sharing its screen");
+        using var phone = await Pair(pc);
+        await phone.Send(AndroidProtocol.HelloMsg(AndroidProtocol.CapTouchA11y, 1080, 2400, 420, 0));
+        await phone.NextRaw(AndroidProtocol.TAccept);
+        await phone.Send(Messages.Frame(1, 1080, 2400, [0xFF, 0xD8]));
+        await phone.NextRaw(Protocol.TFrameAck);
+
+        foreach (var line in new[] { "touch up 0.5 0.25", "scroll 0.5 0.5 0 -3", "nav recents", "key 13", "text hello there", "quality 15 60 720", "stop" })
+            pc.Type("android " + line);
+        var touch = AndroidProtocol.ParseTouch(await phone.NextRaw(AndroidProtocol.TTouch));
+        Assert.Equal((AndroidProtocol.TouchUp, 0.25f), (touch.Action, MathF.Round(touch.Y, 3)));
+        Assert.Equal(-3, AndroidProtocol.ParseScroll(await phone.NextRaw(AndroidProtocol.TScroll)).Dy);
+        Assert.Equal(AndroidProtocol.NavRecents, AndroidProtocol.ParseNav(await phone.NextRaw(AndroidProtocol.TNav)));
+        var (down, up) = (await phone.Next(Protocol.TKey), await phone.Next(Protocol.TKey));
+        Assert.Equal((13, 1, 13, 0), (down.A, down.B, up.A, up.B));
+        Assert.Equal("hello there", (await phone.Next(Protocol.TText)).S);
+        var settings = await phone.Next(Protocol.TSettings);
+        Assert.Equal((15, 60, 720), (settings.A, settings.B, settings.C));
+        await phone.NextRaw(Protocol.TBye);
+    }
+
+    [Fact]
+    public void Update_downloads_the_setup_file_and_refuses_a_wrong_hash()
+    {
+        var (web, setup) = WebFiles.WithRelease("1.2.0");
+        using var _ = web;
+        using var pc = Started.Program(_home, $"--pin 1234 --minimized --updates {web.Base}latest.json");
+        pc.Type("update");
+        Assert.Contains("download: Ok", pc.WaitFor("download: "));
+        var path = pc.WaitFor("ready to install: ").Split(": ")[1];
+        Assert.Equal(Path.Combine(_home, "RemoteLaptop", "updates"), Path.GetDirectoryName(path));
+        Assert.Equal(setup, File.ReadAllBytes(path));
+
+        web.Files["/latest.json"] = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(web.Files["/latest.json"]).Replace("1.2.0", "1.2.1").Replace(Convert.ToHexString(SHA256.HashData(setup)), new string('0', 64)));
+        pc.Type("update");
+        Assert.Contains("download: HashMismatch", pc.WaitFor("download: "));
+    }
+}
+
+/// <summary>The vault from the start: unlock methods, locking and the wipe, as its user types them.</summary>
+public class VaultStartTests : IDisposable
+{
+    readonly string _home = Directory.CreateTempSubdirectory("rl-home-").FullName;
+    public void Dispose() { try { Directory.Delete(_home, true); } catch { } }
+
+    [Fact]
+    public async Task The_vault_opens_by_password_or_Hello_locks_and_is_wiped()
+    {
+        Phone phone;
+        using (var pc = Started.Program(_home, "--pin 1234 --minimized"))
+        {
+            phone = await CommandTests.Pair(pc);
+            pc.Type("method password on secret-words");
+            pc.Type("method pin off");
+            pc.WaitFor("methods: client_password");
+            pc.Type("lock");
+            pc.WaitFor("locked");
+            var locked = await Assert.ThrowsAsync<Protocol.HandshakeException>(() => phone.Connect(Protocol.DefaultPort, Protocol.ModeConnect, null, phone.Keys.PeerStaticPub));
+            Assert.Equal(Protocol.StatusLocked, locked.Status);
+            pc.Type("unlock secret-words");
+            pc.WaitFor("unlocked");
+            await phone.Connect(Protocol.DefaultPort, Protocol.ModeConnect, null, phone.Keys.PeerStaticPub);
+        }
+        using var _ = phone;
+        using (var wrong = Started.Program(_home, "--password wrong-words"))
+        {
+            wrong.WaitFor("wrong password (1 failures)");
+            Assert.Equal(1, wrong.ExitCode());
+        }
+        using (var pc = Started.Program(_home, "--password secret-words --minimized"))
+        {
+            pc.Type("method hello on");
+            pc.WaitFor("methods: windows_hello, client_password");
+        }
+        using (var pc = Started.Program(_home, "--minimized"))
+            pc.WaitFor("listening on port");
+        using (var pc = Started.Program(_home, "--wipe --minimized"))
+        {
+            pc.WaitFor("vault wiped");
+            pc.WaitFor("listening on port");
+            var unknown = await Assert.ThrowsAsync<Protocol.HandshakeException>(() => phone.Connect(Protocol.DefaultPort, Protocol.ModeConnect, null, phone.Keys.PeerStaticPub));
+            Assert.Equal(Protocol.StatusUnknownPhone, unknown.Status);
+        }
     }
 }

@@ -134,6 +134,9 @@ sealed class Started : IDisposable
         }
     }
 
+    /// <summary>A command typed at the program's console.</summary>
+    public void Type(string line) => _p.StandardInput.WriteLine(line);
+
     public int ExitCode(int seconds = 30) => _p.WaitForExit(seconds * 1000) ? _p.ExitCode : throw new TimeoutException("still running");
 
     public static int FreePort(SocketType type = SocketType.Stream)
