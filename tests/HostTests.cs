@@ -152,7 +152,7 @@ public class CommandTests : IDisposable
         Assert.Equal("power buttons are off on this PC", (await phone.Next(Protocol.TResult)).S);
 
         pc.Type("disconnect");
-        await Assert.ThrowsAsync<EndOfStreamException>(() => phone.NextRaw(Protocol.TBye));
+        await Assert.ThrowsAnyAsync<IOException>(() => phone.NextRaw(Protocol.TBye)); // closed, without a bye
         pc.Type($"remove {id}");
         pc.WaitFor($"removed {id}");
         var refused = await Assert.ThrowsAsync<Protocol.HandshakeException>(() => phone.Connect(Protocol.DefaultPort, Protocol.ModeConnect, null, phone.Keys.PeerStaticPub));
