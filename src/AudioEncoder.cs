@@ -89,7 +89,7 @@ public sealed class AudioEncoder
         // Linear interpolation between neighbouring source frames.
         while (_resamplePos < srcFrames - 1 || (_srcRate == Format.SampleRate && _resamplePos < srcFrames))
         {
-            var i = (int)_resamplePos;
+            var i = (int)Math.Floor(_resamplePos);
             var frac = _resamplePos - i;
             var j = Math.Min(i + 1, srcFrames - 1);
             var l = Sample(src, i, 0) * (float)(1 - frac) + Sample(src, j, 0) * (float)frac;
@@ -103,11 +103,12 @@ public sealed class AudioEncoder
             }
             _resamplePos += step;
         }
+        // The position carries over; one below zero lies between this buffer's last frame and the next one's first.
         _resamplePos -= srcFrames;
-        if (_resamplePos < 0) _resamplePos = 0;
+        for (var c = 0; c < 2; c++) _last[c] = Sample(src, srcFrames - 1, c);
     }
 
-    private float Sample(short[] s, int frame, int ch) => s[frame * _srcChannels + Math.Min(ch, _srcChannels - 1)];
+    private float Sample(short[] s, int frame, int ch) => frame < 0 ? _last[ch] : s[frame * _srcChannels + Math.Min(ch, _srcChannels - 1)];
 
     private static short Clip(float v) => (short)Math.Clamp(MathF.Round(v), short.MinValue, short.MaxValue);
 
@@ -115,6 +116,7 @@ public sealed class AudioEncoder
     private readonly int _srcRate, _srcChannels;
     private readonly List<short> _pending = new();
     private readonly byte[] _out = new byte[4000];
+    private readonly float[] _last = new float[2];
     private double _resamplePos;
     private long _ptsAtPendingStart = -1;
     private int _seq;

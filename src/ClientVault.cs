@@ -228,6 +228,7 @@ public sealed class ClientVault
     public void DisableDeviceUnlock()
     {
         RequireOpen();
+        if (!HasSecretMethod) throw new InvalidOperationException("at least one unlock method is required");
         if (_file == null) return;
         _file.Device = null;
         SaveFile();

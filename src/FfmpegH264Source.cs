@@ -10,7 +10,7 @@ public sealed class FfmpegH264Source : IH264Source, IDisposable
 {
     private readonly string _ffmpeg;
     private readonly Func<int, int, int, string> _inputArgs;
-    private readonly AnnexBSplitter _split = new();
+    private AnnexBSplitter _split = new();
     private readonly Queue<AccessUnit> _ready = new();
     private readonly byte[] _buf = new byte[256 << 10];
     private Process? _p;
@@ -34,6 +34,9 @@ public sealed class FfmpegH264Source : IH264Source, IDisposable
     public void Start(int w, int h, int fps)
     {
         Stop();
+        // Nothing of the old size goes on into the new stream.
+        _ready.Clear();
+        _split = new();
         var psi = new ProcessStartInfo(_ffmpeg,
             "-hide_banner -loglevel error -nostdin " + _inputArgs(w, h, fps) + " " + EncodeArgs(w, h, fps))
         { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
@@ -51,8 +54,10 @@ public sealed class FfmpegH264Source : IH264Source, IDisposable
     {
         while (_ready.Count == 0)
         {
-            if (_p is null) return null;
-            int n = await _p.StandardOutput.BaseStream.ReadAsync(_buf, ct).ConfigureAwait(false);
+            var p = _p;
+            if (p is null) return null;
+            int n = await p.StandardOutput.BaseStream.ReadAsync(_buf, ct).ConfigureAwait(false);
+            if (p != _p) continue; // Start replaced the process meanwhile: what it gave is the old size's
             if (n <= 0)
             {
                 foreach (var last in _split.Push(ReadOnlySpan<byte>.Empty, true))

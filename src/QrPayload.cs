@@ -64,7 +64,7 @@ public sealed record QrPayload(
             if (code == null)
                 return null;
             var port = int.Parse(kv["p"]);
-            if (port is < 1 or > 65_535)
+            if (port is < 0 or > 65_535)
                 return null;
             // Re-parse addresses so a malicious QR cannot smuggle odd strings around.
             var addrs = new List<string>();

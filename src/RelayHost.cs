@@ -397,12 +397,11 @@ public sealed class RelayHost(
             // a few more acks so the phone's side confirms too
             for (var i = 0; i < 3; i++) sock.SendTo(Probe(punchKey, PAck, offer.Sid), peer);
 
-            var rudp = new RudpStream(sock, peer, BinaryPrimitives.ReadInt32BigEndian(offer.Sid));
+            using var rudp = new RudpStream(sock, peer, BinaryPrimitives.ReadInt32BigEndian(offer.Sid));
             handedOver = true;
             Log?.Invoke("direct session from " + peer);
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             await _server.HandleStream(rudp, "direct", cts.Token);
-            rudp.Dispose();
         }
         catch (OperationCanceledException) { }
         catch (Exception e) { Log?.Invoke("punch: " + e.Message); }

@@ -614,7 +614,6 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
             }
             finally
             {
-                lock (_sessions) _sessions.Remove(cts);
                 if (_screen is IPointerOverlay o) o.DrawPointer = true;
                 if (clipHandler != null && Clipboard != null) Clipboard.Changed -= clipHandler;
                 AudioStop();
@@ -625,7 +624,7 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
                 try { await sound; } catch { }
             }
         }
-        finally { cts.Dispose(); }
+        finally { lock (_sessions) _sessions.Remove(cts); cts.Dispose(); }
     }
 
     /// <summary>

@@ -218,7 +218,7 @@ public sealed class RudpStream : Stream
             {
                 if (s.Seq < cum)
                 {
-                    Sample(s, now);
+                    if (!s.Sacked) Sample(s, now);
                     _inflight.Remove(s.Seq);
                     leArrived++;
                 }
@@ -285,6 +285,8 @@ public sealed class RudpStream : Stream
 
     protected override void Dispose(bool disposing)
     {
+        // What is still unacknowledged goes on being resent until the other side has it, stops answering or closes too.
+        SpinWait.SpinUntil(() => { lock (_l) return _inflight.Count == 0 || _failure != null || _closed || _finSeq >= 0; }, DeadMs);
         lock (_l)
         {
             if (_closed) { base.Dispose(disposing); return; }

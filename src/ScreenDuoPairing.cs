@@ -56,8 +56,7 @@ public static class ScreenDuoPairing
                 throw new RejectException("bad_request", "type byte and t disagree");
             if (!root.TryGetProperty("v", out var vv) || vv.ValueKind != JsonValueKind.Number)
                 throw new RejectException("bad_request", "no v");
-            int v = vv.GetInt32();
-            if (v != 1) throw new RejectException("version", $"SD_HELLO v{v}");
+            if (!vv.TryGetInt32(out int v) || v != 1) throw new RejectException("version", $"SD_HELLO v{vv}");
             string token = root.TryGetProperty("token", out var tk) && tk.ValueKind == JsonValueKind.String
                 ? tk.GetString()! : "";
             if (token.Length == 0 || token.Length > 16) throw new RejectException("bad_request", "bad token");
@@ -76,11 +75,12 @@ public static class ScreenDuoPairing
                     if (!string.IsNullOrWhiteSpace(hs)) hosts.Add(hs.Trim());
                 }
             int w = 0, ht = 0, dpi = 0;
+            int Int(JsonElement e) => e.TryGetInt32(out var i) ? i : throw new RejectException("bad_request", "bad screen");
             if (root.TryGetProperty("screen", out var sj) && sj.ValueKind == JsonValueKind.Object)
             {
-                if (sj.TryGetProperty("w", out var a) && a.ValueKind == JsonValueKind.Number) w = a.GetInt32();
-                if (sj.TryGetProperty("h", out var b) && b.ValueKind == JsonValueKind.Number) ht = b.GetInt32();
-                if (sj.TryGetProperty("dpi", out var c) && c.ValueKind == JsonValueKind.Number) dpi = c.GetInt32();
+                if (sj.TryGetProperty("w", out var a) && a.ValueKind == JsonValueKind.Number) w = Int(a);
+                if (sj.TryGetProperty("h", out var b) && b.ValueKind == JsonValueKind.Number) ht = Int(b);
+                if (sj.TryGetProperty("dpi", out var c) && c.ValueKind == JsonValueKind.Number) dpi = Int(c);
             }
             ScreenDuoLink? link = root.TryGetProperty("link", out var lv) && lv.ValueKind == JsonValueKind.String
                 ? ParseLink(lv.GetString()) : null;

@@ -99,6 +99,7 @@ public sealed class ScreenDuoSender : IDisposable
                 client.Dispose();
                 Log?.Invoke($"{t.Label} {t.Host}:{port}: {e.Message}");
             }
+            catch { client.Dispose(); throw; }
         }
         return null;
     }
@@ -114,7 +115,11 @@ public sealed class ScreenDuoSender : IDisposable
         using (var hto = CancellationTokenSource.CreateLinkedTokenSource(ct))
         {
             hto.CancelAfter(TimeSpan.FromSeconds(5));
-            first = await ScreenDuoWire.ReadAsync(s, hto.Token);
+            try { first = await ScreenDuoWire.ReadAsync(s, hto.Token); }
+            catch (OperationCanceledException)
+            {
+                return End(ct.IsCancellationRequested ? "stopped on this PC" : "the phone did not answer in 5 s");
+            }
         }
         if (first is null)
             return End("the phone closed the connection");

@@ -7,7 +7,7 @@ namespace RemoteLaptop.Core;
 public static class UnlockPolicy
 {
     /// <summary>A missing or invalid stored lock setting is the installer's fresh-PC default.</summary>
-    public const bool DefaultLockWithHelloOrPin = true;
+    public const bool DefaultLockWithHelloOrPin = false;
 
     /// <summary>
     /// Any missing stored value becomes the fresh-PC default.

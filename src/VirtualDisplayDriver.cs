@@ -48,6 +48,7 @@ public static class VirtualDisplayDriver
                 new XElement("width", w), new XElement("height", h), new XElement("refresh_rate", hz));
         else
             existing.Remove();
+        existing.SetElementValue("refresh_rate", hz);
         resolutions.AddFirst(existing);
 
         var sb = new StringBuilder();

@@ -89,6 +89,27 @@ public class HostTests : IDisposable
     }
 
     [Fact]
+    public async Task Screen_Duo_starts_each_size_afresh_and_a_stop_in_the_handshake_ends_with_a_reason()
+    {
+        var source = new FfmpegH264Source("ffmpeg", new StandInDesktop().InputArgs);
+        source.Start(320, 240, 30);
+        Assert.True((await source.NextAsync(Phone.Soon()))!.Key);
+        source.Start(160, 120, 30); // the phone's display changed
+        var first = (await source.NextAsync(Phone.Soon()))!;
+        Assert.True(first.Key && first.HasConfig); // the new stream's own first picture, nothing left of the old one
+
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start(); // the phone's socket takes the call, but the phone never answers the hello
+        var offer = ScreenDuoPairing.ParseHello(ScreenDuoPairing.HelloJson("tok", ((IPEndPoint)listener.LocalEndpoint).Port, ["127.0.0.1"], 1080, 2400, 420));
+        using var sender = new ScreenDuoSender(source);
+        string? ended = null;
+        sender.Ended += why => ended = why;
+        var reason = await sender.ConnectAndRunAsync(offer, ScreenDuoLink.Auto, null, ScreenDuoWire.AuthToken, "tok", new CancellationTokenSource(500).Token);
+        Assert.Equal(("stopped on this PC", "stopped on this PC"), (reason, ended));
+        listener.Stop();
+    }
+
+    [Fact]
     public void Updates_are_offered_once_and_the_Run_key_follows_autostart()
     {
         var (web, _) = WebFiles.WithRelease("1.2.0");

@@ -42,7 +42,7 @@ public class RulesTests
     [Fact]
     public void Unlock_policy_picks_one_branch_for_each_state()
     {
-        Assert.True(UnlockPolicy.MissingSettingMeansLocked(null));
+        Assert.False(UnlockPolicy.MissingSettingMeansLocked(null)); // a fresh PC unlocks by default
         Assert.True(UnlockPolicy.ShowFirstRun(false, true));
         Assert.False(UnlockPolicy.AutoSetUpWithoutSecret(false, true));
         Assert.True(UnlockPolicy.AutoSetUpWithoutSecret(false, false));
@@ -123,7 +123,8 @@ public class RulesTests
         Assert.Equal(["0A1B2C3D4E5F"], back.Macs);
         Assert.Null(QrPayload.TryDecode("https://example.com"));
         Assert.Null(QrPayload.TryDecode(qr.Encode().Replace("&c=ABCDE-FGHJK", "&c=ABC")));
-        Assert.Null(QrPayload.TryDecode(qr.Encode().Replace("&p=17900", "&p=0")));
+        Assert.Equal(0, QrPayload.TryDecode(qr.Encode().Replace("&p=17900", "&p=0"))!.Port); // the default port
+        Assert.Null(QrPayload.TryDecode(qr.Encode().Replace("&p=17900", "&p=65536")));
         Assert.Null(QrPayload.TryDecode((qr with { PublicKey = pub[1..] }).Encode()));
         var m = QrPayload.Matrix(qr.Encode());
         Assert.Equal(m.GetLength(0), m.GetLength(1));
@@ -160,6 +161,8 @@ public class RulesTests
         Assert.Contains("<count>2</count>", once);
         Assert.Equal(2, once.Split("<resolution>").Length - 1);
         Assert.True(once.IndexOf("<width>1080</width>") < once.IndexOf("<width>1920</width>"));
+        Assert.Contains("<resolutions><resolution><width>1080</width><height>2400</height><refresh_rate>90</refresh_rate></resolution><resolution><width>1920</width>",
+            VirtualDisplayDriver.WithMonitor(xml, 2, 1080, 2400, 90)); // the asked rate, not the listed one
         var bare = VirtualDisplayDriver.WithMonitor("<vdd_settings/>", 0, 1280, 720, 30);
         Assert.Contains("<count>1</count>", bare);
         Assert.Contains("<resolution><width>1280</width><height>720</height><refresh_rate>30</refresh_rate></resolution>", bare);
@@ -190,6 +193,9 @@ public class RulesTests
         var second = Messages.Decode(frames[1]);
         Assert.Equal((2, 1_020_000L, 960), (second.A, second.T, second.Data!.Length));
         Assert.Equal(1000, BitConverter.ToInt16(second.Data, 100));
+        // 44.1 kHz in 10 ms pieces to 48 kHz: 4.81 s of sound make 240 whole frames, none lost at the seams
+        var resampled = new AudioEncoder(AudioEncoder.Choose(Protocol.CodecsPcm16, 96), 44100, 2, 96);
+        Assert.Equal(240, Enumerable.Range(0, 481).Sum(i => resampled.Push(new short[441 * 2], i * 10_000L).Count));
     }
 
     [Fact]

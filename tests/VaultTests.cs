@@ -72,6 +72,11 @@ public class VaultTests : IDisposable
         var reopened = Open();
         Assert.True(reopened.UnlockWithSecret(ClientVault.ClientPin, "4321"));
         Assert.Equal(["Other"], reopened.Phones().Select(p => p.Name));
+
+        await reopened.WipeAsync(); // set up with the device alone: its slot is the only way in and stays
+        reopened.SetUpWithDevice("PC");
+        Assert.Throws<InvalidOperationException>(reopened.DisableDeviceUnlock);
+        Assert.True(Open().UnlockWithDevice());
     }
 
     [Fact]
@@ -90,9 +95,11 @@ public class VaultTests : IDisposable
         await send;
         Assert.Equal(data, got.ToArray());
 
-        await right.WriteAsync(new byte[] { 1, 2, 3 });
-        Assert.Equal(3, await left.ReadAsync(buf, Phone.Soon()));
-        right.Dispose(); // the other end sees the end of the stream
-        Assert.Equal(0, await left.ReadAsync(buf, Phone.Soon()));
+        var last = Crypto.Random(20_000);
+        await right.WriteAsync(last);
+        right.Dispose(); // what was lost on the way is still resent; then the other end sees the end of the stream
+        got = new MemoryStream();
+        for (int n; (n = await left.ReadAsync(buf, Phone.Soon())) > 0;) got.Write(buf, 0, n);
+        Assert.Equal(last, got.ToArray());
     }
 }
