@@ -35,25 +35,25 @@ public static class Messages
     public static byte[] HelloInfo(string name)
     {
         var u = Utf8Max(name ?? "", 128);
-        return M(1, 2 + u.Length, b => { BinaryPrimitives.WriteUInt16BigEndian(b, (ushort)u.Length); u.CopyTo(b[2..]); });
+        return M(Protocol.THelloInfo, 2 + u.Length, b => { BinaryPrimitives.WriteUInt16BigEndian(b, (ushort)u.Length); u.CopyTo(b[2..]); });
     }
     public static byte[] Text(string s)
     {
-        var u = Utf8Max(s, 4096);
-        return M(21, 2 + u.Length, b => { BinaryPrimitives.WriteUInt16BigEndian(b, (ushort)u.Length); u.CopyTo(b[2..]); });
+        var u = Utf8Max(s, Protocol.MaxTextBytes);
+        return M(Protocol.TText, 2 + u.Length, b => { BinaryPrimitives.WriteUInt16BigEndian(b, (ushort)u.Length); u.CopyTo(b[2..]); });
     }
-    public static byte[] ScreenInfo(int w, int h) => M(2, 4, b => { BinaryPrimitives.WriteUInt16BigEndian(b, (ushort)w); BinaryPrimitives.WriteUInt16BigEndian(b[2..], (ushort)h); });
+    public static byte[] ScreenInfo(int w, int h) => M(Protocol.TScreenInfo, 4, b => { BinaryPrimitives.WriteUInt16BigEndian(b, (ushort)w); BinaryPrimitives.WriteUInt16BigEndian(b[2..], (ushort)h); });
 
     public static byte[] Frame(int seq, int w, int h, byte[] jpeg) =>
-        M(3, 9 + jpeg.Length, b => { BinaryPrimitives.WriteInt32BigEndian(b, seq); BinaryPrimitives.WriteUInt16BigEndian(b[4..], (ushort)w); BinaryPrimitives.WriteUInt16BigEndian(b[6..], (ushort)h); b[8] = 1; jpeg.CopyTo(b[9..]); });
+        M(Protocol.TFrame, 9 + jpeg.Length, b => { BinaryPrimitives.WriteInt32BigEndian(b, seq); BinaryPrimitives.WriteUInt16BigEndian(b[4..], (ushort)w); BinaryPrimitives.WriteUInt16BigEndian(b[6..], (ushort)h); b[8] = Protocol.FormatJpeg; jpeg.CopyTo(b[9..]); });
 
-    public static byte[] FrameAck(int seq) => M(4, 4, b => BinaryPrimitives.WriteInt32BigEndian(b, seq));
+    public static byte[] FrameAck(int seq) => M(Protocol.TFrameAck, 4, b => BinaryPrimitives.WriteInt32BigEndian(b, seq));
 
-    public static byte[] MouseRel(int dx, int dy) => M(16, 4, b => { BinaryPrimitives.WriteInt16BigEndian(b, Clamp16(dx)); BinaryPrimitives.WriteInt16BigEndian(b[2..], Clamp16(dy)); });
+    public static byte[] MouseRel(int dx, int dy) => M(Protocol.TMouseRel, 4, b => { BinaryPrimitives.WriteInt16BigEndian(b, Clamp16(dx)); BinaryPrimitives.WriteInt16BigEndian(b[2..], Clamp16(dy)); });
 
     /// <summary>Absolute, normalized 0..1 over the sharing receiver's virtual screen.</summary>
-    public static byte[] MouseAbs(float x, float y) => Norm(17, x, y);
-    public static byte[] Cursor(float x, float y) => Norm(22, x, y);
+    public static byte[] MouseAbs(float x, float y) => Norm(Protocol.TMouseAbs, x, y);
+    public static byte[] Cursor(float x, float y) => Norm(Protocol.TCursor, x, y);
 
     private static byte[] Norm(byte t, float x, float y)
     {
@@ -62,28 +62,28 @@ public static class Messages
         return M(t, 4, b => { BinaryPrimitives.WriteUInt16BigEndian(b, nx); BinaryPrimitives.WriteUInt16BigEndian(b[2..], ny); });
     }
 
-    public static byte[] Button(int which, bool down) => M(18, 2, b => { b[0] = (byte)which; b[1] = (byte)(down ? 1 : 0); });
-    public static byte[] Scroll(int dx, int dy) => M(19, 4, b => { BinaryPrimitives.WriteInt16BigEndian(b, Clamp16(dx)); BinaryPrimitives.WriteInt16BigEndian(b[2..], Clamp16(dy)); });
+    public static byte[] Button(int which, bool down) => M(Protocol.TMouseButton, 2, b => { b[0] = (byte)which; b[1] = (byte)(down ? 1 : 0); });
+    public static byte[] Scroll(int dx, int dy) => M(Protocol.TScroll, 4, b => { BinaryPrimitives.WriteInt16BigEndian(b, Clamp16(dx)); BinaryPrimitives.WriteInt16BigEndian(b[2..], Clamp16(dy)); });
 
-    public static byte[] Key(int vk, bool down) => M(20, 3, b => { BinaryPrimitives.WriteUInt16BigEndian(b, (ushort)vk); b[2] = (byte)(down ? 1 : 0); });
+    public static byte[] Key(int vk, bool down) => M(Protocol.TKey, 3, b => { BinaryPrimitives.WriteUInt16BigEndian(b, (ushort)vk); b[2] = (byte)(down ? 1 : 0); });
 
-    public static byte[] Ping(long t) => M(32, 8, b => BinaryPrimitives.WriteInt64BigEndian(b, t));
-    public static byte[] Pong(long t) => M(33, 8, b => BinaryPrimitives.WriteInt64BigEndian(b, t));
+    public static byte[] Ping(long t) => M(Protocol.TPing, 8, b => BinaryPrimitives.WriteInt64BigEndian(b, t));
+    public static byte[] Pong(long t) => M(Protocol.TPong, 8, b => BinaryPrimitives.WriteInt64BigEndian(b, t));
 
-    /// <summary>len 7 = with auto flag + audio cap in kbit/s; 4 = manual-only (pre-Band-4 peers).</summary>
+    /// <summary>len 7 = with auto flag + audio cap in kbit/s; 4 = manual-only (older peers).</summary>
     public static byte[] Settings(int fps, int quality, int maxWidth, bool auto = false, int audioKbps = 0) =>
-        M(48, 7, b => { b[0] = (byte)Math.Clamp(fps, 1, 60); b[1] = (byte)Math.Clamp(quality, 10, 95); BinaryPrimitives.WriteUInt16BigEndian(b[2..], (ushort)Math.Clamp(maxWidth, 320, 3840)); b[4] = (byte)(auto ? 1 : 0); BinaryPrimitives.WriteUInt16BigEndian(b[5..], (ushort)Math.Clamp(audioKbps, 0, 510)); });
+        M(Protocol.TSettings, 7, b => { b[0] = (byte)Math.Clamp(fps, 1, 60); b[1] = (byte)Math.Clamp(quality, 10, 95); BinaryPrimitives.WriteUInt16BigEndian(b[2..], (ushort)Math.Clamp(maxWidth, 320, 3840)); b[4] = (byte)(auto ? 1 : 0); BinaryPrimitives.WriteUInt16BigEndian(b[5..], (ushort)Math.Clamp(audioKbps, 0, 510)); });
 
-    /// <summary>on + codec bitmask (1 = Opus, 2 = AAC ADTS; 3 = both).</summary>
-    public static byte[] AudioCtrl(bool on, int codecs) => M(65, 2, b => { b[0] = (byte)(on ? 1 : 0); b[1] = (byte)codecs; });
+    /// <summary>on + codec bitmask (<see cref="Protocol.CodecsPcm16"/>, <see cref="Protocol.CodecsOpus"/>).</summary>
+    public static byte[] AudioCtrl(bool on, int codecs) => M(Protocol.TAudioCtrl, 2, b => { b[0] = (byte)(on ? 1 : 0); b[1] = (byte)codecs; });
 
     public static byte[] AudioFormat(int codec, int rate, int channels, int frameSamples) =>
-        M(64, 8, b => { b[0] = (byte)codec; BinaryPrimitives.WriteInt32BigEndian(b[1..], rate); b[5] = (byte)channels; BinaryPrimitives.WriteUInt16BigEndian(b[6..], (ushort)frameSamples); });
+        M(Protocol.TAudioFormat, 8, b => { b[0] = (byte)codec; BinaryPrimitives.WriteInt32BigEndian(b[1..], rate); b[5] = (byte)channels; BinaryPrimitives.WriteUInt16BigEndian(b[6..], (ushort)frameSamples); });
 
     public static byte[] Audio(int seq, long ptsMicros, ReadOnlySpan<byte> data)
     {
         var a = new byte[13 + data.Length];
-        a[0] = 66;
+        a[0] = Protocol.TAudio;
         BinaryPrimitives.WriteInt32BigEndian(a.AsSpan(1), seq);
         BinaryPrimitives.WriteInt64BigEndian(a.AsSpan(5), ptsMicros);
         data.CopyTo(a.AsSpan(13));
@@ -91,25 +91,25 @@ public static class Messages
     }
 
     /// <summary>ownPointer true = drawn by the host in cursor stream, false = baked into the frame.</summary>
-    public static byte[] CursorMode(bool ownPointer) => M(49, 1, b => b[0] = (byte)(ownPointer ? 1 : 0));
+    public static byte[] CursorMode(bool ownPointer) => M(Protocol.TCursorMode, 1, b => b[0] = (byte)(ownPointer ? 1 : 0));
 
-    /// <summary>index = which monitor the receiver wants next (Band 4).</summary>
-    public static byte[] Monitor(int index) => M(81, 1, b => b[0] = (byte)index);
-    /// <summary>action = a <see cref="PowerAction"/> code (Band 4).</summary>
-    public static byte[] Power(int action) => M(83, 1, b => b[0] = (byte)action);
+    /// <summary>index = which monitor the receiver wants next.</summary>
+    public static byte[] Monitor(int index) => M(Protocol.TMonitor, 1, b => b[0] = (byte)index);
+    /// <summary>action = a power code, <see cref="Protocol.PowerLock"/> to <see cref="Protocol.PowerSignOut"/>.</summary>
+    public static byte[] Power(int action) => M(Protocol.TPower, 1, b => b[0] = (byte)action);
 
-    /// <summary>Whole clipboard text, both directions (Band 4): truncated to 16 KiB on a char boundary, like Text.</summary>
+    /// <summary>Whole clipboard text, both directions: truncated to 16 KiB on a char boundary, like Text.</summary>
     public static byte[] Clipboard(string text)
     {
-        var u = Utf8Max(text ?? "", 16384);
-        return M(82, 2 + u.Length, b => { BinaryPrimitives.WriteUInt16BigEndian(b, (ushort)u.Length); u.CopyTo(b[2..]); });
+        var u = Utf8Max(text ?? "", Protocol.MaxClipBytes);
+        return M(Protocol.TClipboard, 2 + u.Length, b => { BinaryPrimitives.WriteUInt16BigEndian(b, (ushort)u.Length); u.CopyTo(b[2..]); });
     }
 
-    /// <summary>Host metadata (Band 5): count, current index, bit0 = remote control allowed, up to 8 MACs (6 bytes each).</summary>
+    /// <summary>Host metadata: count, current index, bit0 = remote control allowed, up to 8 MACs (6 bytes each).</summary>
     public static byte[] ComputerInfo(int monitors, int current, int allow, IReadOnlyList<byte[]> macs)
     {
         int n = Math.Min(8, macs.Count);
-        return M(80, 4 + 6 * n, b =>
+        return M(Protocol.TComputerInfo, 4 + 6 * n, b =>
         {
             b[0] = (byte)monitors;
             b[1] = (byte)current;
@@ -119,22 +119,22 @@ public static class Messages
         });
     }
 
-    /// <summary>On = send ProcessList, off = stop (Band 5).</summary>
-    public static byte[] ProcessSub(bool on) => M(84, 1, b => b[0] = (byte)(on ? 1 : 0));
+    /// <summary>On = send ProcessList, off = stop.</summary>
+    public static byte[] ProcessSub(bool on) => M(Protocol.TProcessSub, 1, b => b[0] = (byte)(on ? 1 : 0));
 
     /// <summary>pid plus the process name (≤64 bytes of UTF-8).</summary>
     public static byte[] EndTask(int pid, string name)
     {
         var u = Utf8Max(name ?? "", 64);
-        return M(86, 5 + u.Length, b => { BinaryPrimitives.WriteInt32BigEndian(b, pid); b[4] = (byte)u.Length; u.CopyTo(b[5..]); });
+        return M(Protocol.TEndTask, 5 + u.Length, b => { BinaryPrimitives.WriteInt32BigEndian(b, pid); b[4] = (byte)u.Length; u.CopyTo(b[5..]); });
     }
     public static byte[] Result(int kind, bool ok, string message)
     {
         var u = Utf8Max(message ?? "", 256);
-        return M(87, 4 + u.Length, b => { b[0] = (byte)kind; b[1] = (byte)(ok ? 1 : 0); BinaryPrimitives.WriteUInt16BigEndian(b[2..], (ushort)u.Length); u.CopyTo(b[4..]); });
+        return M(Protocol.TResult, 4 + u.Length, b => { b[0] = (byte)kind; b[1] = (byte)(ok ? 1 : 0); BinaryPrimitives.WriteUInt16BigEndian(b[2..], (ushort)u.Length); u.CopyTo(b[4..]); });
     }
 
-    public static byte[] Bye(int reason) => M(127, 1, b => b[0] = (byte)reason);
+    public static byte[] Bye(int reason) => M(Protocol.TBye, 1, b => b[0] = (byte)reason);
 
     /// <summary>Parse one decrypted message. Unknown types are delivered as Unknown with raw bytes for forward-compat/fuzzing.</summary>
     public static Msg Decode(byte[] raw)
@@ -146,118 +146,118 @@ public static class Messages
         {
             switch (m.Type)
             {
-                case 1:  // hello
-                case 21: // text
+                case Protocol.THelloInfo:
+                case Protocol.TText:
                     int tn = BinaryPrimitives.ReadUInt16BigEndian(b);
-                    if (tn > 4096 || tn != b.Length - 2) throw new IOException("bad text");
+                    if (tn > Protocol.MaxTextBytes || tn != b.Length - 2) throw new IOException("bad text");
                     m.S = Encoding.UTF8.GetString(b.Slice(2, tn));
                     break;
-                case 2:  // screen-info
+                case Protocol.TScreenInfo:
                     Exact(b, 4);
                     m.A = BinaryPrimitives.ReadUInt16BigEndian(b); m.B = BinaryPrimitives.ReadUInt16BigEndian(b[2..]);
                     break;
-                case 3:  // frame
+                case Protocol.TFrame:
                     if (b.Length < 9) throw new IOException("short frame");
                     m.A = BinaryPrimitives.ReadInt32BigEndian(b);
                     m.B = BinaryPrimitives.ReadUInt16BigEndian(b[4..]);
                     m.C = BinaryPrimitives.ReadUInt16BigEndian(b[6..]);
-                    if (b[8] != 1) throw new IOException("bad frame format");
+                    if (b[8] != Protocol.FormatJpeg) throw new IOException("bad frame format");
                     m.Data = b[9..].ToArray();
                     break;
-                case 4:  // frame-ack
+                case Protocol.TFrameAck:
                     Exact(b, 4);
                     m.A = BinaryPrimitives.ReadInt32BigEndian(b);
                     break;
-                case 16: // mouse-rel
-                case 19: // scroll
+                case Protocol.TMouseRel:
+                case Protocol.TScroll:
                     Exact(b, 4);
                     m.A = BinaryPrimitives.ReadInt16BigEndian(b); m.B = BinaryPrimitives.ReadInt16BigEndian(b[2..]);
                     break;
-                case 17: // mouse-abs
-                case 22: // cursor
+                case Protocol.TMouseAbs:
+                case Protocol.TCursor:
                     Exact(b, 4);
                     m.A = BinaryPrimitives.ReadUInt16BigEndian(b); m.B = BinaryPrimitives.ReadUInt16BigEndian(b[2..]);
                     break;
-                case 18: // button
+                case Protocol.TMouseButton:
                     Exact(b, 2);
                     m.A = b[0]; m.B = b[1];
-                    if (m.A < 1 || m.A > 3) throw new IOException("bad button");
+                    if (m.A < Protocol.ButtonLeft || m.A > Protocol.ButtonMiddle) throw new IOException("bad button");
                     break;
-                case 20: // key
+                case Protocol.TKey:
                     Exact(b, 3);
                     m.A = BinaryPrimitives.ReadUInt16BigEndian(b); m.B = b[2];
                     if (m.A == 0 || m.A > 254) throw new IOException("bad key");
                     break;
-                case 32: // ping
-                case 33: // pong
+                case Protocol.TPing:
+                case Protocol.TPong:
                     Exact(b, 8);
                     m.T = BinaryPrimitives.ReadInt64BigEndian(b);
                     break;
-                case 48: // settings
+                case Protocol.TSettings:
                     if (b.Length != 4 && b.Length != 7) throw new IOException("bad settings");
                     m.A = b[0]; m.B = b[1]; m.C = BinaryPrimitives.ReadUInt16BigEndian(b[2..]);
-                    if (b.Length == 7) { m.D = b[4]; m.T = BinaryPrimitives.ReadUInt16BigEndian(b[5..]); } // len 4 = pre-Band-4 peer, manual only
+                    if (b.Length == 7) { m.D = b[4]; m.T = BinaryPrimitives.ReadUInt16BigEndian(b[5..]); } // len 4 = older peer, manual only
                     break;
-                case 49: // cursor-mode
-                case 127: // bye
+                case Protocol.TCursorMode:
+                case Protocol.TBye:
                     Exact(b, 1);
                     m.A = b[0];
                     break;
-                case 65: // audio-ctrl
+                case Protocol.TAudioCtrl:
                     Exact(b, 2);
                     m.A = b[0]; m.B = b[1];
                     break;
-                case 81: // monitor
+                case Protocol.TMonitor:
                     Exact(b, 1);
                     m.A = b[0];
                     break;
-                case 84: // process-sub
+                case Protocol.TProcessSub:
                     Exact(b, 1);
                     m.A = b[0];
                     break;
-                case 85: // process-refresh (Band 5)
+                case Protocol.TProcessList:
                     m.Data = b.ToArray();
                     break;
-                case 86: // end-task
+                case Protocol.TEndTask:
                     if (b.Length < 5) throw new IOException("short message");
                     m.A = BinaryPrimitives.ReadInt32BigEndian(b);
                     int nn = b[4];
                     if (nn > 64 || b.Length != 5 + nn) throw new IOException("bad name");
                     m.S = Encoding.UTF8.GetString(b.Slice(5, nn));
                     break;
-                case 87: // result (Band 5)
+                case Protocol.TResult:
                     if (b.Length < 4) throw new IOException("short message");
                     m.A = b[0]; m.B = b[1];
                     int rn = BinaryPrimitives.ReadUInt16BigEndian(b[2..]);
                     if (rn > 256 || b.Length != 4 + rn) throw new IOException("bad result");
                     m.S = Encoding.UTF8.GetString(b.Slice(4, rn));
                     break;
-                case 83: // power (Band 4)
+                case Protocol.TPower:
                     Exact(b, 1);
                     m.A = b[0];
-                    if (m.A < 1 || m.A > 5) throw new IOException("bad power action");
+                    if (m.A < Protocol.PowerLock || m.A > Protocol.PowerSignOut) throw new IOException("bad power action");
                     break;
-                case 82: // clipboard (Band 4)
+                case Protocol.TClipboard:
                     int cn = BinaryPrimitives.ReadUInt16BigEndian(b);
-                    if (cn > 16384 || cn != b.Length - 2) throw new IOException("bad clipboard");
+                    if (cn > Protocol.MaxClipBytes || cn != b.Length - 2) throw new IOException("bad clipboard");
                     m.S = Encoding.UTF8.GetString(b.Slice(2, cn));
                     break;
-                case 80: // computer-info (Band 5)
+                case Protocol.TComputerInfo:
                     if (b.Length < 4) throw new IOException("short message");
                     m.A = b[0]; m.B = b[1]; m.C = b[2];
                     int mc = b[3];
                     if (mc > 8 || b.Length != 4 + 6 * mc) throw new IOException("bad computer info");
                     m.Data = b[4..].ToArray();
                     break;
-                case 64: // audio-format
+                case Protocol.TAudioFormat:
                     Exact(b, 8);
                     m.A = b[0]; m.B = BinaryPrimitives.ReadInt32BigEndian(b[1..]); m.C = b[5]; m.D = BinaryPrimitives.ReadUInt16BigEndian(b[6..]);
-                    if (m.A != 1 && m.A != 2) throw new IOException("bad codec");
+                    if (m.A != Protocol.CodecPcm16 && m.A != Protocol.CodecOpus) throw new IOException("bad codec");
                     if (m.B < 8000 || m.B > 192000 || m.C < 1 || m.C > 2 || m.D == 0) throw new IOException("bad audio format");
                     break;
-                case 66: // audio
+                case Protocol.TAudio:
                     if (b.Length < 12) throw new IOException("short message");
-                    if (b.Length - 12 > 65536) throw new IOException("audio too big");
+                    if (b.Length - 12 > Protocol.MaxAudioBytes) throw new IOException("audio too big");
                     m.A = BinaryPrimitives.ReadInt32BigEndian(b);
                     m.T = BinaryPrimitives.ReadInt64BigEndian(b[4..]);
                     m.Data = b[12..].ToArray();

@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 
 namespace RemoteLaptop.Core;
 
-/// <summary>The process list as it goes to the phone (message 85, Band 5).</summary>
+/// <summary>The process list as it goes to the phone (message 85).</summary>
 public static class TaskManagerWire
 {
     public const int MaxName = 64;
