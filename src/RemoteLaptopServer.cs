@@ -18,7 +18,7 @@ namespace RemoteLaptop.Core;
 /// </summary>
 public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
 {
-    public int Port { get; init; } = 17900;
+    public int Port { get; init; } = Protocol.DefaultPort;
     public bool AllowAnyAddress { get; set; }
     public TimeSpan HandshakeTimeout { get; init; } = TimeSpan.FromSeconds(15);
     public TimeSpan IdleTimeout { get; init; } = TimeSpan.FromSeconds(30);
@@ -156,9 +156,9 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
 
     int Protocol.IServerPolicy.Admit(int mode, byte[]? clientStaticPub)
     {
-        if (!_vault.IsUnlocked) return 4;
-        if (mode == 1) return PairingOpen ? 0 : 2;
-        return _vault.IsPaired(clientStaticPub!) ? 0 : 1;
+        if (!_vault.IsUnlocked) return Protocol.StatusLocked;
+        if (mode == Protocol.ModePair) return PairingOpen ? Protocol.StatusOk : Protocol.StatusPairingClosed;
+        return _vault.IsPaired(clientStaticPub!) ? Protocol.StatusOk : Protocol.StatusUnknownPhone;
     }
 
     // ---------------- network ----------------
@@ -210,7 +210,7 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
 
             var ch = new Protocol.Channel(s, keys);
 
-            if (keys.Mode == 1)
+            if (keys.Mode == Protocol.ModePair)
             {
                 await FinishPairing(ch, keys, outer);
                 return;
@@ -273,7 +273,7 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
         _code = null;
         var raw = await ch.ReceiveAsync(ct);
         string name = "Phone";
-        if (raw != null) { var m = Messages.Decode(raw); if (m.Type == 1 && !string.IsNullOrWhiteSpace(m.S)) name = m.S!; }
+        if (raw != null) { var m = Messages.Decode(raw); if (m.Type == Protocol.THelloInfo && !string.IsNullOrWhiteSpace(m.S)) name = m.S!; }
         var phone = _vault.AddPhone(name, keys.PeerStaticPub);
         await ch.SendAsync(Messages.HelloInfo(_vault.ComputerName), ct);
         Log?.Invoke($"paired {phone.Name} ({phone.Fingerprint})");
@@ -318,14 +318,14 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
         // A locked client never receives a screen, and a disabled one changes nothing — either way
         // the phone hears it and shows its state instead of a black picture.
         string why;
-        int status = !_vault.IsUnlocked ? 2
-                   : !AllowRemoteAndroid ? 1
-                   : 0;
-        await ch.SendAsync(AndroidProtocol.Accept(status == 0, status), outer);
-        if (status != 0)
+        int status = !_vault.IsUnlocked ? AndroidProtocol.ReasonLocked
+                   : !AllowRemoteAndroid ? AndroidProtocol.ReasonOff
+                   : AndroidProtocol.ReasonOk;
+        await ch.SendAsync(AndroidProtocol.Accept(status == AndroidProtocol.ReasonOk, status), outer);
+        if (status != AndroidProtocol.ReasonOk)
         {
-            why = status == 2 ? "this PC is locked"
-                : status == 1 ? "Remote Android is switched off on this PC"
+            why = status == AndroidProtocol.ReasonLocked ? "this PC is locked"
+                : status == AndroidProtocol.ReasonOff ? "Remote Android is switched off on this PC"
                 : $"reason {status}";
             Log?.Invoke($"Remote Android refused (reason {status})");
             AndroidHelloReceived?.Invoke($"{hello.Width}x{hello.Height}", false, why);
@@ -364,7 +364,7 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
         long lastHeard = Environment.TickCount64;
         string phoneName = "Phone";
 
-        int audioKbps = 96, phoneCodecs = 1;
+        int audioKbps = 96, phoneCodecs = Protocol.CodecsPcm16;
         bool audioOn = false;
         AudioEncoder? encoder = null;              // built once a codec both sides decode is known
         var audioLock = new object();
@@ -393,7 +393,7 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
                     }
                     foreach (var c in chunks) audioQueue.Writer.TryWrite(c);
                 });
-                Log?.Invoke($"sound on: {(format.Codec == 2 ? $"Opus {audioKbps} kbps" : "PCM")} {format.SampleRate} Hz x{format.Channels}");
+                Log?.Invoke($"sound on: {(format.Codec == Protocol.CodecOpus ? $"Opus {audioKbps} kbps" : "PCM")} {format.SampleRate} Hz x{format.Channels}");
             }
         }
         void AudioStop()
@@ -432,15 +432,15 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
 
             // What this computer can be asked to do beyond looking at its screen. Built from the
             // local policy switches, so a switched-off feature does not exist on the wire at all.
-            int caps = (AllowPower && Power != null ? 1 : 0)
-                     | (AllowClipboard && Clipboard != null ? 2 : 0)
-                     | (_screen is IPointerOverlay ? 4 : 0);
+            int caps = (AllowPower && Power != null ? Protocol.AllowPower : 0)
+                     | (AllowClipboard && Clipboard != null ? Protocol.AllowClipboard : 0)
+                     | (_screen is IPointerOverlay ? Protocol.AllowOwnCursor : 0);
 
             if (_screen is IPointerOverlay drawIntoFrame)
                 drawIntoFrame.DrawPointer = true;
 
             await ch.SendAsync(Messages.ComputerInfo(Monitors?.MonitorCount ?? 1,
-                Monitors?.Current ?? 255, caps, WakeMacs()), ct);
+                Monitors?.Current ?? Protocol.MonitorAll, caps, WakeMacs()), ct);
 
             if (AllowClipboard && Clipboard != null)
             {
@@ -502,7 +502,7 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
                 }
             }
 
-            var closingDesktop = _screen as IPointerOverlay;
+            var overlay = _screen as IPointerOverlay;
             async Task AudioSend()
             {
                 await foreach (var payload in audioQueue.Reader.ReadAllAsync(ct))
@@ -525,13 +525,13 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
                     var m = Messages.Decode(raw);
                     switch (m.Type)
                     {
-                        case 127: return;
-                        case 1:
+                        case Protocol.TBye: return;
+                        case Protocol.THelloInfo:
                             if (!string.IsNullOrWhiteSpace(m.S)) phoneName = m.S!;
                             SessionChanged?.Invoke(phoneName);
                             Log?.Invoke($"{phoneName} connected");
                             break;
-                        case 48:
+                        case Protocol.TSettings:
                             Volatile.Write(ref fps, Math.Clamp(m.A, 1, 60));
                             Volatile.Write(ref quality, Math.Clamp(m.B, 10, 95));
                             Volatile.Write(ref maxWidth, Math.Clamp(m.C, 320, 3840));
@@ -541,17 +541,17 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
                                 SetAudio(audioOn, (int)m.T, phoneCodecs);
                             else if (m.T > 0) audioKbps = (int)m.T;
                             break;
-                        case 49:
-                            if (closingDesktop != null)
+                        case Protocol.TCursorMode:
+                            if (overlay != null)
                             {
-                                closingDesktop.DrawPointer = m.A != 1;
+                                overlay.DrawPointer = m.A != 1;
                                 Log?.Invoke(m.A == 1 ? "phone draws the pointer" : "pointer drawn into the picture");
                             }
                             break;
-                        case 65:
+                        case Protocol.TAudioCtrl:
                             SetAudio(m.A == 1, audioKbps, m.B);
                             break;
-                        case 81:
+                        case Protocol.TMonitor:
                             if (Monitors != null)
                             {
                                 Monitors.Select(m.A);
@@ -559,31 +559,31 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
                                 await ch.SendAsync(Messages.ScreenInfo(sw, sh), ct);
                             }
                             break;
-                        case 82:
+                        case Protocol.TClipboard:
                             if (AllowClipboard && Clipboard != null && m.S != null) Clipboard.SetText(m.S);
                             break;
-                        case 83:
+                        case Protocol.TPower:
                         {
                             string? r = !_vault.IsUnlocked ? "client locked"
                                       : !AllowPower || Power is null ? "power buttons are off on this PC"
                                       : Power.Do(m.A);
                             Log?.Invoke($"power {m.A} from {phoneName}: {r ?? "ok"}");
-                            await ch.SendAsync(Messages.Result(1, r == null, r ?? "ok"), ct);
+                            await ch.SendAsync(Messages.Result(Protocol.ResultPower, r == null, r ?? "ok"), ct);
                             break;
                         }
-                        case 84:
+                        case Protocol.TProcessSub:
                             Volatile.Write(ref procSub, m.A == 1);
                             break;
-                        case 86:
+                        case Protocol.TEndTask:
                         {
                             string? r = !_vault.IsUnlocked ? "client locked"
                                       : !AllowTaskManager || Processes is null ? "Task Manager is off on this PC"
                                       : Guard.Why(m.A, m.S ?? "") ?? Processes.EndTask(m.A, m.S ?? "");
                             Log?.Invoke($"end task {m.S} ({m.A}) from {phoneName}: {r ?? "ok"}");
-                            await ch.SendAsync(Messages.Result(2, r == null, r ?? "ok"), ct);
+                            await ch.SendAsync(Messages.Result(Protocol.ResultEndTask, r == null, r ?? "ok"), ct);
                             break;
                         }
-                        case 4:
+                        case Protocol.TFrameAck:
                         {
                             // Clamp to frames actually sent, or a bogus ack would inflate lastAcked
                             // past lastSent and starve the backpressure window below forever.
@@ -597,18 +597,18 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
                             }
                             break;
                         }
-                        case 32:
+                        case Protocol.TPing:
                             await ch.SendAsync(Messages.Pong(m.T), ct);
                             break;
-                        case 16:
-                        case 17:
-                        case 18:
-                        case 19:
-                        case 20:
-                        case 21:
+                        case Protocol.TMouseRel:
+                        case Protocol.TMouseAbs:
+                        case Protocol.TMouseButton:
+                        case Protocol.TScroll:
+                        case Protocol.TKey:
+                        case Protocol.TText:
                             foreach (var a in planner.Plan(m)) _input.Apply(a);
                             break;
-                        case 33: break;
+                        case Protocol.TPong: break;
                     }
                 }
             }
@@ -633,7 +633,7 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
     /// </summary>
     sealed class BusyPolicy : Protocol.IServerPolicy
     {
-        public int Admit(int mode, byte[]? clientStaticPub) => 3;
+        public int Admit(int mode, byte[]? clientStaticPub) => Protocol.StatusBusy;
         public string? PairingCode => null;
         public void PairFailed() { }
     }
