@@ -109,7 +109,7 @@ public sealed class ScreenDuoSender : IDisposable
     {
         _s = s;
         Link = link;
-        await SendAsync(ScreenDuoWire.Hello(auth, secret, ClientName, 3), ct);
+        await SendAsync(ScreenDuoWire.Hello(auth, secret, ClientName, ScreenDuoWire.CapPointer | ScreenDuoWire.CapScroll), ct);
 
         ScreenDuoWire.Frame? first;
         using (var hto = CancellationTokenSource.CreateLinkedTokenSource(ct))
@@ -136,7 +136,7 @@ public sealed class ScreenDuoSender : IDisposable
 
         var sizeFor = SizeFor ?? DefaultSize;
         var (vw, vh) = sizeFor(welcome.Screen);
-        await SendAsync(ScreenDuoWire.Config(vw, vh, Fps, 1), ct);
+        await SendAsync(ScreenDuoWire.Config(vw, vh, Fps, ScreenDuoWire.CodecAvc), ct);
         _source.Start(vw, vh, Fps);
 
         // Two directions run concurrently: the phone's replies (reader) and our pictures (loop here).
@@ -185,8 +185,8 @@ public sealed class ScreenDuoSender : IDisposable
             {
                 while (!cts.IsCancellationRequested)
                 {
-                    await Task.Delay(1000, cts.Token);
-                    if (Environment.TickCount64 - Interlocked.Read(ref lastHeard) > 5000)
+                    await Task.Delay(ScreenDuoWire.PingIntervalMs, cts.Token);
+                    if (Environment.TickCount64 - Interlocked.Read(ref lastHeard) > ScreenDuoWire.TimeoutMs)
                     {
                         reason ??= "the phone went quiet for 5 s";
                         cts.Cancel();
@@ -211,7 +211,7 @@ public sealed class ScreenDuoSender : IDisposable
                 // Anything before it is thrown away.
                 if (!sawKey && !au.Key) continue;
                 sawKey = true;
-                await SendAsync(ScreenDuoWire.Video(au.Key ? 1 : 0,
+                await SendAsync(ScreenDuoWire.Video(au.Key ? ScreenDuoWire.VideoFlagKey : 0,
                     swTime.Elapsed.Ticks / 10, au.Data), cts.Token);
                 Interlocked.Increment(ref FramesSent);
             }

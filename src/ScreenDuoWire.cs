@@ -184,7 +184,7 @@ public static class ScreenDuoWire
     /// <summary>Status, transport, screen, resume key.</summary>
     public static Welcome ParseWelcome(byte[] p)
     {
-        if (p.Length < THello) throw new IOException("short WELCOME");
+        if (p.Length < 16) throw new IOException("short WELCOME");
         var screen = ScreenAt(p, 2);
         var i = 14;
         return new Welcome(p[0], p[1], screen, Str(p, ref i));
