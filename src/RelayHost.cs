@@ -159,7 +159,7 @@ public sealed class RelayHost(
     /// <summary>Returns the probe kind, or 0 if the packet is not a valid probe for this session.</summary>
     public static int CheckProbe(byte[] punchKey, byte[] d, int len, byte[] sid)
     {
-        if (len != 29 || d[0] != (byte)'F' || d[1] != (byte)'R' || d[2] != (byte)'L' || d[3] != (byte)'P') return 0;
+        if (len != 29 || d[0] != 'F' || d[1] != 'R' || d[2] != 'L' || d[3] != 'P') return 0;
         var kind = d[4];
         if (kind is not (PProbe or PAck)) return 0;
         if (!d.AsSpan(5, 8).SequenceEqual(sid)) return 0;

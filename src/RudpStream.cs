@@ -210,7 +210,7 @@ public sealed class RudpStream : Stream
     private void OnAck(int cum, int bits, bool hasBits)
     {
         Seg? fast = null;
-        int leArrived = 0;
+        int acked = 0;
         lock (_l)
         {
             long now = Environment.TickCount64;
@@ -220,7 +220,7 @@ public sealed class RudpStream : Stream
                 {
                     if (!s.Sacked) Sample(s, now);
                     _inflight.Remove(s.Seq);
-                    leArrived++;
+                    acked++;
                 }
                 else if (hasBits && s.Seq > cum && s.Seq - cum - 1 < 32 &&
                          ((bits >> (s.Seq - cum - 1)) & 1) != 0 && !s.Sacked)
@@ -236,7 +236,7 @@ public sealed class RudpStream : Stream
                 if (!first.Sacked && sackedAfter >= 3 && now - first.SentAt > 20) fast = first;
             }
         }
-        if (leArrived > 0) _window.Release(leArrived);
+        if (acked > 0) _window.Release(acked);
         if (fast != null) Transmit(fast);
     }
 
