@@ -124,7 +124,7 @@ public static class Crypto
     {
         using var g = new AesGcm(key, AesGcm.TagByteSizes.MaxSize);
         var outp = new byte[plain.Length + AesGcm.TagByteSizes.MaxSize];
-        g.Encrypt(nonce, plain, outp.AsSpan(0, plain.Length), outp.AsSpan(plain.Length, 16), aad);
+        g.Encrypt(nonce, plain, outp.AsSpan(0, plain.Length), outp.AsSpan(plain.Length, AesGcm.TagByteSizes.MaxSize), aad);
         return outp;
     }
 
@@ -132,8 +132,8 @@ public static class Crypto
     {
         if (sealedData.Length < AesGcm.TagByteSizes.MaxSize) throw new CryptographicException("short");
         using var g = new AesGcm(key, AesGcm.TagByteSizes.MaxSize);
-        var ct = sealedData.AsSpan(0, sealedData.Length - 16);
-        var tag = sealedData.AsSpan(sealedData.Length - 16);
+        var ct = sealedData.AsSpan(0, sealedData.Length - AesGcm.TagByteSizes.MaxSize);
+        var tag = sealedData.AsSpan(sealedData.Length - AesGcm.TagByteSizes.MaxSize);
         var outp = new byte[ct.Length];
         g.Decrypt(nonce, ct, tag, outp, aad);
         return outp;
