@@ -1,6 +1,5 @@
 using Concentus;
 using Concentus.Enums;
-using Concentus.Structs;
 
 namespace RemoteLaptop.Core;
 

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -369,9 +367,9 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
         AudioEncoder? encoder = null;              // built once a codec both sides decode is known
         var audioLock = new object();
         // Sound reaches the phone on its own bounded queue; a slow link drops the oldest packets.
-        var audioQueue = System.Threading.Channels.Channel.CreateBounded<byte[]>(
-            new System.Threading.Channels.BoundedChannelOptions(8)
-            { FullMode = System.Threading.Channels.BoundedChannelFullMode.DropOldest, SingleReader = true });
+        var audioQueue = Channel.CreateBounded<byte[]>(
+            new BoundedChannelOptions(8)
+            { FullMode = BoundedChannelFullMode.DropOldest, SingleReader = true });
         void AudioStart()
         {
             if (_audio is null) return;

@@ -1,16 +1,9 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
-using Concentus;
-using Concentus.Enums;
-using Concentus.Structs;
 
 namespace RemoteLaptop.Core;
 

@@ -116,7 +116,7 @@ public static class UpdateRules
     public static string Sha256Hex(string path)
     {
         using var f = File.OpenRead(path);
-        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(f)).ToLowerInvariant();
+        return Convert.ToHexString(SHA256.HashData(f)).ToLowerInvariant();
     }
 
     public static bool HashMatches(string path, string expectedHex)
