@@ -7,7 +7,7 @@ public sealed record AndroidFrame(int Seq, int Width, int Height, byte[] Jpeg);
 
 /// <summary>
 /// One connected Android phone, as seen from the PC — the phone counterpart of
-/// ClientSession/Session. It does not own a socket: it reads and writes its
+/// the server's Remote Laptop session. It does not own a socket: it reads and writes its
 /// messages through a Protocol.Channel.
 /// </summary>
 public sealed class AndroidSession : IDisposable

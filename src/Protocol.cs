@@ -433,7 +433,7 @@ public static class Protocol
     // -- encrypted channel ----------------------------------------------------
 
     /// <summary>
-    /// One established, encrypted TCP stream. Sends are serialized because CaptureThread
+    /// One established, encrypted TCP stream. Sends are serialized because the frame loop
     /// and the reader both send; receives need no lock (one reader task owns the socket).
     /// </summary>
     public sealed class Channel
