@@ -37,9 +37,9 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
     DateTime _codeExpires;
     int _pairFailures;
 
-    public event System.Action<string>? Log;
+    public event Action<string>? Log;
     /// <summary>Fires when a client introduces itself on a session, and again with null when the session ends.</summary>
-    public event System.Action<string?>? SessionChanged;
+    public event Action<string?>? SessionChanged;
     public IProcessSource? Processes { get; init; }
     public IPowerControl? Power { get; init; }
     public IClipboard? Clipboard { get; init; }
@@ -54,7 +54,7 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
     /// </summary>
     public TimeSpan FirstMessageTimeout { get; init; } = TimeSpan.FromSeconds(15);
 
-    public event System.Action<AndroidSession>? AndroidSessionOpened;
+    public event Action<AndroidSession>? AndroidSessionOpened;
     public bool AllowRemoteAndroid { get; set; } = true;
     public bool AllowRemoteLaptop { get; set; } = true;
     public bool AllowScreenDuo { get; set; } = true;
@@ -71,7 +71,7 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
     public Func<ScreenDuoLink> ScreenDuoLinkChoice { get; set; } = () => ScreenDuoLink.Auto;
 
     /// <summary>Reports each Remote Android hello: the phone's screen size, whether it was accepted, and why not.</summary>
-    public event System.Action<string, bool, string>? AndroidHelloReceived;
+    public event Action<string, bool, string>? AndroidHelloReceived;
 
     // One client holds the session at a time.
     int _active;
@@ -278,7 +278,7 @@ public sealed class RemoteLaptopServer : Protocol.IServerPolicy, IDisposable
         Paired?.Invoke(phone);
     }
 
-    public event System.Action<ClientVault.PairedPhone>? Paired;
+    public event Action<ClientVault.PairedPhone>? Paired;
 
     async Task AnswerScreenDuo(Protocol.Channel ch, byte[] raw, string who, CancellationToken outer)
     {

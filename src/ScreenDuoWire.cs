@@ -68,7 +68,7 @@ public static class ScreenDuoWire
         if (payload.Length > MaxPayload) throw new ArgumentException("payload too big");
         var b = new byte[Header + payload.Length];
         Magic.CopyTo(b, 0);
-        b[4] = (byte)Version;
+        b[4] = Version;
         b[5] = (byte)type;
         BinaryPrimitives.WriteInt32BigEndian(b.AsSpan(6), payload.Length);
         payload.CopyTo(b, Header);
@@ -123,7 +123,7 @@ public static class ScreenDuoWire
     public static byte[] Hello(int auth, string secret, string clientName, int caps)
     {
         using var m = new MemoryStream();
-        m.WriteByte((byte)Version);
+        m.WriteByte(Version);
         m.WriteByte((byte)auth);
         Str(m, secret);
         Str(m, clientName);
