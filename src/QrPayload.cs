@@ -58,7 +58,7 @@ public sealed record QrPayload(
         {
             var key = Convert.FromHexString(kv["k"]);
             // Uncompressed public point: 0x04 + 64 bytes (PROTOCOL.md §3).
-            if (key.Length != 65 || key[0] != 0x04)
+            if (key.Length != Crypto.PubLen || key[0] != 0x04)
                 return null;
             var code = Protocol.NormalizeCode(kv["c"]);
             if (code == null)
