@@ -33,21 +33,22 @@ public sealed class FfmpegH264Source : IH264Source, IDisposable
 
     public void Start(int w, int h, int fps)
     {
-        Stop();
-        // Nothing of the old size goes on into the new stream.
-        _ready.Clear();
-        _split = new();
         var psi = new ProcessStartInfo(_ffmpeg,
             "-hide_banner -loglevel error -nostdin " + _inputArgs(w, h, fps) + " " + EncodeArgs(w, h, fps))
         { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
-        _p = Process.Start(psi) ?? throw new IOException("ffmpeg did not start");
-        _p.ErrorDataReceived += (_, e) =>
+        var p = Process.Start(psi) ?? throw new IOException("ffmpeg did not start");
+        p.ErrorDataReceived += (_, e) =>
         {
             if (string.IsNullOrWhiteSpace(e.Data))
                 return;
             Log?.Invoke("ffmpeg: " + e.Data);
         };
-        _p.BeginErrorReadLine();
+        p.BeginErrorReadLine();
+        // Nothing of the old size goes on into the new stream. The new process is in
+        // place before the old one stops, so a reader waiting on the old one moves on to it.
+        _ready.Clear();
+        _split = new();
+        Stop(Interlocked.Exchange(ref _p, p));
     }
 
     public async Task<AccessUnit?> NextAsync(CancellationToken ct)
@@ -56,7 +57,9 @@ public sealed class FfmpegH264Source : IH264Source, IDisposable
         {
             var p = _p;
             if (p is null) return null;
-            int n = await p.StandardOutput.BaseStream.ReadAsync(_buf, ct).ConfigureAwait(false);
+            int n;
+            try { n = await p.StandardOutput.BaseStream.ReadAsync(_buf, ct).ConfigureAwait(false); }
+            catch when (p != _p) { continue; } // Start stopped and disposed this process meanwhile
             if (p != _p) continue; // Start replaced the process meanwhile: what it gave is the old size's
             if (n <= 0)
             {
@@ -73,16 +76,15 @@ public sealed class FfmpegH264Source : IH264Source, IDisposable
 
     public void RequestKeyframe() { /* the next keyframe from the pipeline arrives on its own */ }
 
-    private void Stop()
+    private static void Stop(Process? p)
     {
-        if (_p is null) return;
-        try { if (!_p.HasExited) _p.Kill(true); } catch { }
-        _p.Dispose();
-        _p = null;
+        if (p is null) return;
+        try { if (!p.HasExited) p.Kill(true); } catch { }
+        p.Dispose();
     }
 
     public void Dispose()
     {
-        Stop();
+        Stop(Interlocked.Exchange(ref _p, null));
     }
 }

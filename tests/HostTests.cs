@@ -91,12 +91,19 @@ public class HostTests : IDisposable
     [Fact]
     public async Task Screen_Duo_starts_each_size_afresh_and_a_stop_in_the_handshake_ends_with_a_reason()
     {
-        var source = new FfmpegH264Source("ffmpeg", new StandInDesktop().InputArgs);
+        var desktop = new StandInDesktop();
+        var startDelay = 0;
+        var source = new FfmpegH264Source("ffmpeg", (w, h, fps) => { Thread.Sleep(startDelay); return desktop.InputArgs(w, h, fps); });
         source.Start(320, 240, 30);
         Assert.True((await source.NextAsync(Phone.Soon()))!.Key);
-        source.Start(160, 120, 30); // the phone's display changed
+        source.Start(160, 120, 1); // the phone's display changed
         var first = (await source.NextAsync(Phone.Soon()))!;
         Assert.True(first.Key && first.HasConfig); // the new stream's own first picture, nothing left of the old one
+        var waiting = source.NextAsync(Phone.Soon()); // the frame loop waits; the next picture is a second away
+        startDelay = 300;
+        // The display changes again, seen on a thread of its own, and the new ffmpeg is slow to start.
+        await Task.Factory.StartNew(() => source.Start(320, 240, 30), TaskCreationOptions.LongRunning);
+        Assert.True((await waiting)?.Key); // the new stream's first picture, not the end of the stream
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start(); // the phone's socket takes the call, but the phone never answers the hello
